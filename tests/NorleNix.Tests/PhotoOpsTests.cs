@@ -143,8 +143,24 @@ namespace NorleNix.Tests
             Assert.Null(PhotoOps.BitmapToBLOB(null));
         }
 
+        [Fact]
+        public void BitmapToBLOBWritesThumbnailAsPng()
+        {
+            using (Bitmap photo = TwoColours(40, 20))
+            using (Bitmap thumbnail = PhotoOps.CreateThumbnail(photo, 16, 12))
+            {
+                byte[] blob = PhotoOps.BitmapToBLOB(thumbnail);
+                Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, new[] { blob[0], blob[1], blob[2], blob[3] });
+                using (Bitmap decoded = PhotoOps.BitmapFromBLOB(blob))
+                {
+                    Assert.Equal(new Size(16, 12), decoded.Size);
+                }
+            }
+        }
+
         [Theory]
         [InlineData(false)]
+        [InlineData(true)]
         public void EXIFOrientationSixTurnsUpright(bool bigEndian)
         {
             string path = Path.GetTempFileName();

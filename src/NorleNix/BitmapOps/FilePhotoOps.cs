@@ -285,8 +285,6 @@ namespace NorleNix.BitmapOps
                 {
                     if (filePath != null)
                     {
-                        // If the directory does not exist, nothing is written and no exception is
-                        // raised.
                         if (System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(filePath)))
                         {
                             BitmapEncoder encoder = null;
@@ -324,6 +322,10 @@ namespace NorleNix.BitmapOps
                                 encoder.Save(img);
                             }
 
+                        }
+                        else
+                        {
+                            throw new Exception("Directory not found.");
                         }
                     }
                     else
@@ -441,7 +443,10 @@ namespace NorleNix.BitmapOps
             // but the tag is still removed.
             if ((Array.IndexOf(img.PropertyIdList, 274)) > -1)
             {
-                var orientation = (int)img.GetPropertyItem(274).Value[0];
+                // The value is in the EXIF data's byte order; for 1 to 8 only one of its two bytes
+                // is not zero.
+                byte[] value = img.GetPropertyItem(274).Value;
+                var orientation = value[0] | value[1];
                 switch (orientation)
                 {
                     case 1:

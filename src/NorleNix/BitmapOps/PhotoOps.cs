@@ -99,13 +99,11 @@ namespace NorleNix.BitmapOps
             {
                 if (data != null)
                 {
-                    using (MemoryStream ms = new MemoryStream(data))
-                    {
-                        ms.Seek(0, SeekOrigin.Begin);
-                        // The stream is disposed as soon as the using block ends, while GDI+ may
-                        // need a bitmap's source stream open for later operations on it.
-                        image = new System.Drawing.Bitmap(ms);
-                    }
+                    // GDI+ needs a bitmap's source stream open for the bitmap's whole life, so the
+                    // stream is not disposed.
+                    MemoryStream ms = new MemoryStream(data);
+                    ms.Seek(0, SeekOrigin.Begin);
+                    image = new System.Drawing.Bitmap(ms);
                 }
             }
             catch (Exception e)
@@ -127,8 +125,9 @@ namespace NorleNix.BitmapOps
                     using (MemoryStream ms = new MemoryStream())
                     {
                         // RawFormat keeps the format the bitmap was decoded from; a bitmap created
-                        // in memory may have no encoder for it, and Save then fails.
-                        bitmap.Save(ms, bitmap.RawFormat);
+                        // in memory has no encoder for it, so it is written as PNG.
+                        ImageFormat format = ImageFormat.MemoryBmp.Equals(bitmap.RawFormat) ? ImageFormat.Png : bitmap.RawFormat;
+                        bitmap.Save(ms, format);
                         ms.Seek(0, SeekOrigin.Begin);
                         data = ms.ToArray();
                     }
@@ -248,8 +247,10 @@ namespace NorleNix.BitmapOps
         {
             if (Array.IndexOf(img.PropertyIdList, 274) > -1)
             {
-                // Only the first byte is read, which holds the value for little-endian EXIF data.
-                var orientation = (int)img.GetPropertyItem(274).Value[0];
+                // The value is in the EXIF data's byte order; for 1 to 8 only one of its two bytes
+                // is not zero.
+                byte[] value = img.GetPropertyItem(274).Value;
+                var orientation = value[0] | value[1];
                 switch (orientation)
                 {
                     case 1:
