@@ -355,7 +355,7 @@ namespace NorleNix.BitmapOps
                 System.Drawing.Image source = System.Drawing.Image.FromStream(strimg);
                 // Orientation is corrected before the width and height are measured. For
                 // orientations 5 to 8 the sides swap, so the scale ratio uses the upright size.
-                EXIFRotateCorrect(source);
+                PhotoOps.EXIFRotateCorrect(source);
                 bm.SetResolution(96, 96);
                 int resizedW = 0;
                 int resizedH = 0;
@@ -435,48 +435,6 @@ namespace NorleNix.BitmapOps
             }
             // Returns null when no installed codec matches the format.
             return null;
-        }
-
-        private void EXIFRotateCorrect(System.Drawing.Image img)
-        {
-            // 274 is the EXIF Orientation tag. Values outside 1 to 8 leave the image unrotated,
-            // but the tag is still removed.
-            if ((Array.IndexOf(img.PropertyIdList, 274)) > -1)
-            {
-                // The value is in the EXIF data's byte order; for 1 to 8 only one of its two bytes
-                // is not zero.
-                byte[] value = img.GetPropertyItem(274).Value;
-                var orientation = value[0] | value[1];
-                switch (orientation)
-                {
-                    case 1:
-                        // No rotation required.
-                        break;
-                    case 2:
-                        img.RotateFlip(RotateFlipType.RotateNoneFlipX);
-                        break;
-                    case 3:
-                        img.RotateFlip(RotateFlipType.Rotate180FlipNone);
-                        break;
-                    case 4:
-                        img.RotateFlip(RotateFlipType.Rotate180FlipX);
-                        break;
-                    case 5:
-                        img.RotateFlip(RotateFlipType.Rotate90FlipX);
-                        break;
-                    case 6:
-                        img.RotateFlip(RotateFlipType.Rotate90FlipNone);
-                        break;
-                    case 7:
-                        img.RotateFlip(RotateFlipType.Rotate270FlipX);
-                        break;
-                    case 8:
-                        img.RotateFlip(RotateFlipType.Rotate270FlipNone);
-                        break;
-                }
-                // This EXIF data is now invalid and should be removed.
-                img.RemovePropertyItem(274);
-            }
         }
 
         public void CancelLoading()
