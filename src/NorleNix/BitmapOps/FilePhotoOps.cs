@@ -136,6 +136,8 @@ namespace NorleNix.BitmapOps
             // tell this apart from a completed load.
             if (!isRunning)
             {
+                // Set before the load starts, so that a second call made meanwhile returns.
+                IsRunning = true;
                 await Task.Run(() => { LoadPhoto(); });
             }
         }
@@ -269,6 +271,8 @@ namespace NorleNix.BitmapOps
                     // bytes.
                     PhotoData = ms.ToArray();
                 }
+                // Frozen so that the UI thread can use an image decoded on the loading thread.
+                bi.Freeze();
                 Photo = bi;
             }
             catch (Exception ex)
@@ -285,7 +289,7 @@ namespace NorleNix.BitmapOps
                 {
                     if (filePath != null)
                     {
-                        if (System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(filePath)))
+                        if (System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filePath))))
                         {
                             BitmapEncoder encoder = null;
                             string extension = null;
@@ -413,8 +417,11 @@ namespace NorleNix.BitmapOps
                     bi.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
                     bi.StreamSource = ms;
                     bi.EndInit();
+                    bi.Freeze();
                     Thumbnail = bi;
                 }
+                bm.Dispose();
+                source.Dispose();
             }
             catch (Exception ex)
             {
@@ -508,7 +515,12 @@ namespace NorleNix.BitmapOps
             {
                 // Handlers run asynchronously on the thread pool, so subscribers get notifications
                 // on another thread. These can arrive after the setter returns, and in any order.
-                handler.BeginInvoke(this, new PropertyChangedEventArgs(propname), new AsyncCallback(RaisePropertyChangedCallback), handler);
+                // BeginInvoke takes a delegate with a single target, so each handler is started
+                // on its own.
+                foreach (PropertyChangedEventHandler target in handler.GetInvocationList())
+                {
+                    target.BeginInvoke(this, new PropertyChangedEventArgs(propname), new AsyncCallback(RaisePropertyChangedCallback), target);
+                }
             }
         }
         private void RaisePropertyChangedCallback(IAsyncResult ar)

@@ -143,9 +143,10 @@ namespace NorleNix.BitmapOps
 
         public static Bitmap CreateThumbnail(byte[] inData, int width, int height)
         {
-            Bitmap inImg = BitmapFromBLOB(inData);
-
-            return CreateThumbnail(inImg, width, height);
+            using (Bitmap inImg = BitmapFromBLOB(inData))
+            {
+                return CreateThumbnail(inImg, width, height);
+            }
         }
 
         /// <summary>
@@ -170,6 +171,8 @@ namespace NorleNix.BitmapOps
                 ms.Seek(0, SeekOrigin.Begin);
                 thumbData = ms.ToArray();
             }
+            thumbnail.Dispose();
+            inImg.Dispose();
 
             return thumbData;
         }
@@ -217,6 +220,7 @@ namespace NorleNix.BitmapOps
                         new System.Drawing.Rectangle(newX, newY, x, y),
                         new System.Drawing.Rectangle(0, 0, orgnlImg.Width, orgnlImg.Height), GraphicsUnit.Pixel);
                 }
+                orgnlImg.Dispose();
                 return outImg;
             }
             catch (Exception e)
