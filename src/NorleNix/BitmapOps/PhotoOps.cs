@@ -155,8 +155,7 @@ namespace NorleNix.BitmapOps
         public static byte[] CreateThumbnailBLOB(byte[] inData, int width, int height)
         {
             byte[] thumbData;
-            Bitmap inImg = BitmapFromBLOB(inData);
-            Bitmap thumbnail = CreateThumbnail(inImg, width, height);
+            Bitmap thumbnail = CreateThumbnail(inData, width, height);
 
             using (MemoryStream ms = new MemoryStream())
             {
@@ -172,7 +171,6 @@ namespace NorleNix.BitmapOps
                 thumbData = ms.ToArray();
             }
             thumbnail.Dispose();
-            inImg.Dispose();
 
             return thumbData;
         }
