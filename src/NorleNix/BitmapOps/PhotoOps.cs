@@ -162,11 +162,11 @@ namespace NorleNix.BitmapOps
                 System.Drawing.Imaging.Encoder myEncoder = System.Drawing.Imaging.Encoder.Quality;
                 // Looks the codec up among the decoders, and its FormatID is compared with the
                 // format Guid, so this only works for formats with both a decoder and an encoder.
-                ImageCodecInfo jgpEncoder = GetEncoder(ImageFormat.Jpeg);
+                ImageCodecInfo jpgEncoder = GetEncoder(ImageFormat.Jpeg);
                 EncoderParameters myEncoderParameters = new EncoderParameters(1);
                 myEncoderParameters.Param[0] = new EncoderParameter(myEncoder, 100L);
 
-                thumbnail.Save(ms, jgpEncoder, myEncoderParameters);
+                thumbnail.Save(ms, jpgEncoder, myEncoderParameters);
                 ms.Seek(0, SeekOrigin.Begin);
                 thumbData = ms.ToArray();
             }
@@ -190,10 +190,10 @@ namespace NorleNix.BitmapOps
                 Bitmap orgnlImg = (Bitmap)inImg.Clone();
                 EXIFRotateCorrect(orgnlImg);
                 outImg.SetResolution(96.0f, 96.0f);
-                int x = 0;
-                int y = 0;
-                int newX = 0;
-                int newY = 0;
+                int resizedW = 0;
+                int resizedH = 0;
+                int posX = 0;
+                int posY = 0;
 
                 double ratioX = (double)width / (double)orgnlImg.Width;
                 double ratioY = (double)height / (double)orgnlImg.Height;
@@ -201,11 +201,11 @@ namespace NorleNix.BitmapOps
                 // ratio 0.05, which draws 200x150 at offset (0, 25).
                 double ratio = ratioX > ratioY ? ratioY : ratioX;
 
-                x = Convert.ToInt32(orgnlImg.Width * ratio);
-                y = Convert.ToInt32(orgnlImg.Height * ratio);
+                resizedW = Convert.ToInt32(orgnlImg.Width * ratio);
+                resizedH = Convert.ToInt32(orgnlImg.Height * ratio);
 
-                newX = Convert.ToInt32((width - (orgnlImg.Width * ratio)) / 2);
-                newY = Convert.ToInt32((height - (orgnlImg.Height * ratio)) / 2);
+                posX = Convert.ToInt32((width - (orgnlImg.Width * ratio)) / 2);
+                posY = Convert.ToInt32((height - (orgnlImg.Height * ratio)) / 2);
 
                 using (Graphics imgGraph = Graphics.FromImage(outImg))
                 {
@@ -215,7 +215,7 @@ namespace NorleNix.BitmapOps
                     imgGraph.CompositingMode = CompositingMode.SourceCopy;
                     imgGraph.CompositingQuality = CompositingQuality.HighQuality;
                     imgGraph.DrawImage(orgnlImg,
-                        new System.Drawing.Rectangle(newX, newY, x, y),
+                        new System.Drawing.Rectangle(posX, posY, resizedW, resizedH),
                         new System.Drawing.Rectangle(0, 0, orgnlImg.Width, orgnlImg.Height), GraphicsUnit.Pixel);
                 }
                 orgnlImg.Dispose();
