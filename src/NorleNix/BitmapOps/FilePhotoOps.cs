@@ -369,8 +369,8 @@ namespace NorleNix.BitmapOps
                 // The smaller ratio fits the whole image inside the canvas and centres it. A
                 // 4000x3000 photo in 1024x1024 gives ratios 0.256 and 0.3413, so it is drawn at
                 // 1024x768 with posX 0 and posY 128.
-                double wratio = (double)width / (double)source.Width;
-                double hratio = (double)height / (double)source.Height;
+                double wratio = (double)width / source.Width;
+                double hratio = (double)height / source.Height;
                 double ratio = wratio > hratio ? hratio : wratio;  // choose smaller ratio as overall ratio
 
                 resizedW = Convert.ToInt32(source.Width * ratio);
@@ -504,7 +504,7 @@ namespace NorleNix.BitmapOps
             if (length == 0) return progress;
             // The result is a fraction from 0 to 1, not a percentage. For example, 524288 of
             // 2097152 bytes gives 0.25.
-            progress = (decimal)loaded / (decimal)length;
+            progress = (decimal)loaded / length;
             return progress;
         }
 

@@ -195,8 +195,8 @@ namespace NorleNix.BitmapOps
                 int posX = 0;
                 int posY = 0;
 
-                double ratioX = (double)width / (double)orgnlImg.Width;
-                double ratioY = (double)height / (double)orgnlImg.Height;
+                double ratioX = (double)width / orgnlImg.Width;
+                double ratioY = (double)height / orgnlImg.Height;
                 // The smaller ratio makes the image fit. Example: 4000x3000 into 200x200 gives
                 // ratio 0.05, which draws 200x150 at offset (0, 25).
                 double ratio = ratioX > ratioY ? ratioY : ratioX;
