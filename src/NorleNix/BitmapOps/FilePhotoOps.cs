@@ -207,7 +207,7 @@ namespace NorleNix.BitmapOps
                                     createImage(strimg);
 
                                     //create a thumbnail
-                                    createThumbnail(strimg, _thumbW, ThumbH);
+                                    createThumbnail(strimg, _thumbW, _thumbH);
                                 }
                             }
                             else
